@@ -1,0 +1,1 @@
+// Stand-in for the RDownload app's desktop service script; a placeholder.
