@@ -10,7 +10,7 @@ using Xunit;
 public class SetupTests
 {
     static readonly string[] Required = { "RDownload.exe", "runtime/node.exe", "apps/web/dist/index.html", "apps/web/release-plugins.mjs", "apps/web/desktop-service.mjs" };
-    const string Unconfirmed = "无法确认原版的安装目录。";
+    const string Unconfirmed = "无法确认原版的安装目录。", VersionFolder = @"/app-\d+\.\d+\.\d+-[0-9a-f]{32}$";
 
     static string NewUser() => Directory.CreateTempSubdirectory("rdownload-setup-").FullName;
 
@@ -81,7 +81,7 @@ public class SetupTests
         string user = NewUser();
         Run(user, "--quiet");
         string version = Assert.Single(Directory.GetDirectories(DefaultHome(user)));
-        Assert.Matches(@"/app-\d+\.\d+\.\d+-[0-9a-f]{32}$", version);
+        Assert.Matches(VersionFolder, version);
         foreach (string file in Required) Assert.True(File.Exists(Path.Combine(version, file)), file);
         Assert.Equal(version, File.ReadAllText(Path.Combine(version, ".rdownload-installed")).Replace('\\', '/'));
     }
@@ -96,7 +96,7 @@ public class SetupTests
             old.Kill();
         }
         string version = Assert.Single(Versions(home));
-        Assert.Matches(@"/app-\d+\.\d+\.\d+-[0-9a-f]{32}$", version);
+        Assert.Matches(VersionFolder, version);
         Assert.True(File.Exists(Path.Combine(version, "RDownload.exe")));
     }
 
